@@ -161,7 +161,7 @@ sealed class ParkStatus
       var generic = core.GetType("UnityEngine.Object", true)!.GetMethods()
         .Single(m => m.Name == "FindObjectsOfType" && !m.IsGenericMethod && m.GetParameters().Length == 1);
       var selectable = Type.GetType("UnityEngine.UI.Selectable, UnityEngine.UI", true)!;
-      var selectableType = ToNativeType.Invoke(null, new object[] { selectable })!;
+      dynamic selectableType = ToNativeType.Invoke(null, new object[] { selectable })!;
       var marks = new List<Mark>();
       foreach (var graphic in Graphics)
       {

@@ -23,6 +23,9 @@ public sealed class Mod : MelonMod
     // Relative to the game folder, which is the working directory.
     private const string ConfigPath = "UserData/TTInteractive.cfg";
     private const string LogPath = "UserData/TTInteractive.log";
+    private static readonly Type Input = Type.GetType("UnityEngine.Input, UnityEngine.InputLegacyModule", true)!;
+    private static readonly MethodInfo GetKeyDown = Input.GetMethod("GetKeyDown", new[] { typeof(string) })!;
+    private static readonly MethodInfo GetKey = Input.GetMethod("GetKey", new[] { typeof(string) })!;
     private readonly CancellationTokenSource stop = new();
     private Settings settings = new();
     private RollingLog log = null!;
@@ -43,10 +46,10 @@ public sealed class Mod : MelonMod
 
     public override void OnUpdate()
     {
-        if (Key("GetKeyDown", settings.TestKey)) bridge.Test();
-        if (Key("GetKeyDown", settings.PanicKey)) bridge.Panic();
-        if (Key("GetKeyDown", "F6"))
-            log.Write(Key("GetKey", "left shift") || Key("GetKey", "right shift") ? park.CaptureOpen() : park.CaptureClosed());
+        if (Key(GetKeyDown, settings.TestKey)) bridge.Test();
+        if (Key(GetKeyDown, settings.PanicKey)) bridge.Panic();
+        if (Key(GetKeyDown, "F6"))
+            log.Write(Key(GetKey, "left shift") || Key(GetKey, "right shift") ? park.CaptureOpen() : park.CaptureClosed());
         bridge.Drain(Boost);
     }
 
@@ -57,12 +60,8 @@ public sealed class Mod : MelonMod
         listener.Wait();
     }
 
-    private static bool Key(string method, string key)
-    {
-        var input = Type.GetType("UnityEngine.Input, UnityEngine.InputLegacyModule", true)!;
-        // Unity's key names are lowercase, such as "f8".
-        return (bool)input.GetMethod(method, new[] { typeof(string) })!.Invoke(null, new object[] { key.ToLowerInvariant() })!;
-    }
+    // Unity's key names are lowercase, such as "f8".
+    private static bool Key(MethodInfo method, string key) => (bool)method.Invoke(null, new object[] { key.ToLowerInvariant() })!;
 
     private string Boost()
     {

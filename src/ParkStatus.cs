@@ -94,11 +94,11 @@ sealed class ParkStatus
       // whole read, so a second day/clock pairing on screen makes the status unreadable.
       if (cards.Count != 1) { reason = "no unique visible day and clock on the English park HUD"; return null; }
       var (day, clock) = cards[0];
-      // The badge window scales with the day-to-clock gap. For example, with x = 0.1 it spans
+      // The badge window scales with the day-to-clock gap. For example, with a gap of 0.1 it spans
       // clock.X + 0.063 to clock.X + 0.255, within 0.027 vertically of the clock.
-      var x = clock.X - day.X;
+      var gap = clock.X - day.X;
       var badges = marks.Where(m => m.Scene == clock.Scene && m.Canvas == clock.Canvas &&
-        m.X > clock.X + 0.63f * x && m.X < clock.X + 2.55f * x && Math.Abs(m.Y - clock.Y) < 0.027f).ToList();
+        m.X > clock.X + 0.63f * gap && m.X < clock.X + 2.55f * gap && Math.Abs(m.Y - clock.Y) < 0.027f).ToList();
       var row = new Row(day, clock, badges);
       // Any other HUD (scene, canvas, day or clock id) discards the stored calibration and any
       // pending closed sample.
@@ -158,7 +158,7 @@ sealed class ParkStatus
     {
       var core = Assembly.Load("UnityEngine.CoreModule");
       var screenHeight = (int)core.GetType("UnityEngine.Screen", true)!.GetProperty("height")!.GetValue(null)!;
-      var generic = core.GetType("UnityEngine.Object", true)!.GetMethods()
+      var find = core.GetType("UnityEngine.Object", true)!.GetMethods()
         .Single(m => m.Name == "FindObjectsOfType" && !m.IsGenericMethod && m.GetParameters().Length == 1);
       var selectable = Type.GetType("UnityEngine.UI.Selectable, UnityEngine.UI", true)!;
       dynamic selectableType = ToNativeType.Invoke(null, new object[] { selectable })!;
@@ -170,7 +170,7 @@ sealed class ParkStatus
         if (managed is null) continue;
         var nativeType = ToNativeType.Invoke(null, new object[] { managed })!;
         var cast = TryCast.MakeGenericMethod(managed);
-        foreach (var found in (System.Collections.IEnumerable)generic.Invoke(null, new[] { nativeType })!)
+        foreach (var found in (System.Collections.IEnumerable)find.Invoke(null, new[] { nativeType })!)
         {
           dynamic? item = cast.Invoke(found, null);
           if (item is null || !(bool)item.isActiveAndEnabled || (float)item.color.a <= 0.05f) continue;
@@ -186,8 +186,8 @@ sealed class ParkStatus
             continue;
           var rect = item.rectTransform;
           var bounds = rect.rect;
-          var c = bounds.center;
-          dynamic world = rect.TransformPoint((float)c.x, (float)c.y, 0f);
+          var center = bounds.center;
+          dynamic world = rect.TransformPoint((float)center.x, (float)center.y, 0f);
           if (renderMode == 1)
           {
             var camera = root.worldCamera;

@@ -177,7 +177,7 @@ sealed class ParkStatus
           var canvas = item.canvas;
           if (canvas is null || !(bool)canvas.isActiveAndEnabled) continue;
           var root = canvas.rootCanvas;
-          int renderMode = (int)Convert.ToInt32(root.renderMode);
+          int renderMode = Convert.ToInt32(root.renderMode);
           // Screen Space Overlay is 0 and Screen Space Camera is 1. World-space canvases (2) are
           // skipped.
           if (renderMode > 1 || !(bool)root.isActiveAndEnabled) continue;

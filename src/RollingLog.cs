@@ -41,12 +41,12 @@ public sealed class RollingLog
             // fail the caller.
             try
             {
-            var file = new FileInfo(path);
-            // If this entry would push the file past 1 MiB, the file replaces any old .1 file and
-            // a fresh one starts. For example, 1,048,500 bytes plus a 100-byte entry rolls over.
-            if (file.Exists && file.Length + bytes.Length > MaxBytes) File.Move(path, path + ".1", true);
-            using var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read);
-            stream.Write(bytes, 0, bytes.Length);
+                var file = new FileInfo(path);
+                // If this entry would push the file past 1 MiB, the file replaces any old .1 file and
+                // a fresh one starts. For example, 1,048,500 bytes plus a 100-byte entry rolls over.
+                if (file.Exists && file.Length + bytes.Length > MaxBytes) File.Move(path, path + ".1", true);
+                using var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read);
+                stream.Write(bytes, 0, bytes.Length);
             }
             catch (IOException error) { Trace.TraceError("TT Interactive could not write its log: " + error.Message); }
             catch (UnauthorizedAccessException error) { Trace.TraceError("TT Interactive could not write its log: " + error.Message); }
